@@ -1,3 +1,9 @@
+/*
+ * Finds the KakaoTalk main window, titled 카카오톡 or KakaoTalk, and shows it when hidden. When
+ * KakaoTalk is not running it starts KakaoTalk.exe from its install folder and waits for that
+ * window; when it can't, it throws an InvalidOperationException naming 카카오톡, which ends the
+ * batch.
+ */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

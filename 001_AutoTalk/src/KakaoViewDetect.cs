@@ -1,3 +1,7 @@
+/*
+ * Tells through UI Automation which list the KakaoTalk main window shows, friends or chats, for
+ * the sender's log; Unknown when it can't tell.
+ */
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows.Automation;

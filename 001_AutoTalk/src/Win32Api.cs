@@ -1,3 +1,8 @@
+/*
+ * The user32 calls KakaoMessageSender and KakaoLauncher make, written as on Windows: window
+ * queries, focus and foreground, posted keys and characters, SendInput keys and clicks, edit text,
+ * the clipboard on an STA thread, and waits scaled by the system DPI.
+ */
 using System;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;

@@ -144,6 +144,7 @@ namespace AutoTalk.Tests
             var resume = FileStorage.LoadResume();
             Assert.Equal(new[] { first, second }, resume.Job.Targets);
             Assert.Equal(0, resume.NextIndex);
+            FileStorage.ClearResume();
 
             var deleted = UiLogBus.Snapshot().Select(l => l.Split(new[] { "임시파일 삭제: " }, StringSplitOptions.None)).Where(p => p.Length == 2).ToArray();
             Assert.Single(deleted);
@@ -164,6 +165,7 @@ namespace AutoTalk.Tests
             Assert.Empty(Logs(first));
             Assert.Contains("카카오톡", (string)Logs(second).Single()["reason"]);
             Assert.Equal(2, FileStorage.LoadResume().NextIndex);
+            FileStorage.ClearResume();
             Assert.Equal(3, (int)Statuses().Last()["total"]);
         }
 

@@ -147,7 +147,8 @@ namespace AutoTalk.Tests
         public void OnlyAutoTalkImagesInsideTempAreDeleted()
         {
             var temp = Path.GetTempPath();
-            var outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "autotalk_outside.png");
+            var outsideDir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AutoTalk")).FullName;
+            var outside = Path.Combine(outsideDir, "autotalk_outside.png");
             var files = new[]
             {
                 Path.Combine(temp, "autotalk_" + Guid.NewGuid().ToString("N") + ".PNG"),
