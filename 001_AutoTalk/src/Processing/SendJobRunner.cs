@@ -52,8 +52,13 @@ namespace AutoTalk.Processing
                 _stopSignal.Reset();
                 _sender = new KakaoMessageSender();
 
+                // To self counts as the first target.
+                var targets = new List<string>();
+                if (job.ToSelf) targets.Add(SelfName);
+                if (job.Targets != null) targets.AddRange(job.Targets);
+
                 var state = AppState.Instance;
-                state.TotalCount = (job.ToSelf ? 1 : 0) + (job.Targets?.Count ?? 0);
+                state.TotalCount = targets.Count;
                 state.SentCount = 0;
                 state.FailCount = 0;
                 state.LastCompletedName = null;
@@ -64,7 +69,7 @@ namespace AutoTalk.Processing
                 state.State = KakaoState.Sending;
 
                 var sender = _sender;
-                _thread = new Thread(() => Run(job, nextIndex, sender)) { IsBackground = true, Name = "AutoTalk.SendJob" };
+                _thread = new Thread(() => Run(job, targets, nextIndex, sender)) { IsBackground = true, Name = "AutoTalk.SendJob" };
                 _thread.SetApartmentState(ApartmentState.STA);
                 _thread.Start();
             }
@@ -108,15 +113,12 @@ namespace AutoTalk.Processing
             };
         }
 
-        private void Run(SendJob job, int nextIndex, KakaoMessageSender sender)
+        private void Run(SendJob job, List<string> targets, int nextIndex, KakaoMessageSender sender)
         {
             var state = AppState.Instance;
-            var targets = new List<string>();
-            if (job.ToSelf) targets.Add(SelfName);
-            if (job.Targets != null) targets.AddRange(job.Targets);
-
             var paths = new List<string>();
-            int index = Math.Max(0, nextIndex);
+            int start = Math.Max(0, nextIndex);
+            int index = start;
             bool allTried = false;
 
             sender.OnLog += msg => Console.WriteLine(msg);
@@ -131,7 +133,7 @@ namespace AutoTalk.Processing
 
                 for (; index < targets.Count; index++)
                 {
-                    if (index > Math.Max(0, nextIndex))
+                    if (index > start)
                         _stopSignal.WaitOne(AutoTalkConfig.DelayMs);
                     if (_stopRequested) throw new OperationCanceledException("send_stop");
 
