@@ -1,7 +1,8 @@
 /*
  * The server connection and the send runner against the stand-in server: status and logs over
  * the socket and over the HTTP fallback, the one-time secret's branches, a job from the server
- * run to its end, a saved job resumed, and the preparation progress over several items.
+ * run to its end, a saved job resumed, the preparation progress over several items, and a stop
+ * during preparation that keeps the job in resume.json.
  */
 using System;
 using System.Collections.Generic;
@@ -198,6 +199,27 @@ namespace AutoTalk.Tests
             Assert.Equal(100, AppState.Instance.SendPreparePercent);
             Assert.Equal(KakaoState.Idle, AppState.Instance.State);
             Assert.Null(FileStorage.LoadResume().Job);
+        }
+
+        [Fact]
+        public void StopWhilePreparingKeepsThatJobInResume()
+        {
+            FileStorage.SaveResume(new ResumeData { Job = new SendJob { Targets = new List<string> { "older" } }, NextIndex = 0 });
+            using (var http = new LocalHttp(_ => { SendJobRunner.Instance.Stop(0); return (200, "attachment"); }))
+            {
+                var job = new SendJob
+                {
+                    Targets = new List<string> { "정수아", "한지민" },
+                    Files = new List<AttachedFile> { new AttachedFile { Url = http.Url + "/a.txt", FileName = "a.txt" } }
+                };
+                Assert.True(SendJobRunner.Instance.Start(job));
+                WaitForRunner();
+            }
+
+            var resume = FileStorage.LoadResume();
+            Assert.Equal(new[] { "정수아", "한지민" }, resume.Job.Targets);
+            Assert.Equal(0, resume.NextIndex);
+            FileStorage.ClearResume();
         }
     }
 }

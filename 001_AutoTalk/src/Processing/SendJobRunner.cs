@@ -2,11 +2,12 @@
  * Runs one send job at a time on its own STA thread; a job that comes while one runs is logged
  * and dropped. It first saves the job's images and files to temp, feeding the preparation
  * progress into AppState, then sends to each target from the given index, to self first when the
- * job asks for it, saving resume.json before each target and pausing AutoTalkConfig.DelayMs
- * between them. Each result updates AppState and goes to the server as a send log. However the
- * job ends, the batch is finalized, the temp images are deleted, the state returns to idle and a
- * status is reported; resume.json is cleared only when every target was tried, so a job ended by
- * a missing KakaoTalk or a stop at exit resumes from its next target at the next start.
+ * job asks for it, saving resume.json before it prepares and before each target, and pausing
+ * AutoTalkConfig.DelayMs between them. Each result updates AppState and goes to the server as a
+ * send log. However the job ends, the batch is finalized, the temp images are deleted, the state
+ * returns to idle and a status is reported; resume.json is cleared only when every target was
+ * tried, so a job ended by a missing KakaoTalk or a stop at exit resumes from its next target at
+ * the next start.
  */
 using System;
 using System.Collections.Generic;
@@ -129,6 +130,7 @@ namespace AutoTalk.Processing
             {
                 Console.WriteLine($"[SendJob] 전송 작업 시작: 대상 {targets.Count}명, {index + 1}번째부터");
                 ReportStatus();
+                FileStorage.SaveResume(new ResumeData { Job = job, NextIndex = start });
                 paths = Prepare(job);
 
                 for (; index < targets.Count; index++)
