@@ -1,7 +1,8 @@
 /*
  * Shows the shared log buffer in a borderless, draggable window and keeps it live. The constructor
  * loads UiLogBus.Snapshot into the text box, then subscribes a handler that posts each new line to
- * Append on the UI thread. Append trims old text and follows the end only while _autoScroll is on.
+ * Append on the UI thread. Append trims old text and follows the end while _autoScroll is on, else
+ * it returns the view to the line the reader was at.
  * Scrolling or typing in the box turns it off, and the Latest and Clear buttons turn it back on.
  * Closing the form removes the same handler instance from LineEmitted.
  */
@@ -150,6 +151,9 @@ namespace AutoTalk
 		private void Append(string line)
 		{
 			if (string.IsNullOrEmpty(line)) return;
+			// The first visible character, so a reader who turned auto-scroll off is brought back
+			// to it after AppendText has moved the view to the end.
+			int top = _txt.GetCharIndexFromPosition(Point.Empty);
 			// The cut is by character count. At 200,010 characters the first 50,000 are dropped,
 			// leaving 150,010 before the new line is added, so the top line can start partway
 			// through.
@@ -157,9 +161,11 @@ namespace AutoTalk
 			{
 				int cutAt = 50000;
 				_txt.Text = _txt.Text.Substring(cutAt);
+				top = Math.Max(0, top - cutAt);
 			}
 			_txt.AppendText(line + Environment.NewLine);
 			if (_autoScroll) ScrollToEnd();
+			else { _txt.Select(top, 0); _txt.ScrollToCaret(); }
 		}
 
 		private void ScrollToEnd()

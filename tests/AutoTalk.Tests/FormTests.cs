@@ -1,6 +1,7 @@
 /*
  * The windows as a user meets them: the settings window's delay steps and save, the log viewer's
- * buffered and live lines and Clear, and the progress overlay's text and hiding at idle.
+ * buffered and live lines, the reader's place and Clear, and the progress overlay's text and hiding
+ * at idle.
  */
 using System;
 using System.Diagnostics;
@@ -51,20 +52,27 @@ namespace AutoTalk.Tests
         }
 
         [Fact]
-        public void LogViewerShowsBufferedLinesThenLiveOnesAndClears()
+        public void LogViewerShowsBufferedLinesThenLiveOnesKeepsTheReadersPlaceAndClears()
         {
             UiLogBus.Install();
             UiLogBus.Enabled = true;
             UiLogBus.Clear();
             Console.WriteLine("[Tray] 시작 전 줄");
+            for (int i = 0; i < 60; i++) Console.WriteLine("[SendJob] 줄 " + i);
             using (var form = new LogViewerForm())
             {
                 form.Show();
                 var box = form.Controls.OfType<TextBox>().Single();
                 Assert.Contains("[Tray] 시작 전 줄", box.Text);
 
+                // The reader goes back to the first line with the wheel; a new line leaves the first
+                // line at the top.
+                box.Select(0, 0);
+                box.ScrollToCaret();
+                typeof(Control).GetMethod("OnMouseWheel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new MouseEventArgs(MouseButtons.None, 0, 1, 1, 120) });
                 Console.WriteLine("[Daemon] 새 줄");
                 Assert.True(PumpUntil(() => box.Text.Contains("[Daemon] 새 줄")));
+                Assert.InRange(box.GetPositionFromCharIndex(0).Y, 0, box.Font.Height);
 
                 Click(form.Controls.OfType<RoundedButton>().Single(b => b.Text == "지우기"));
                 Assert.Equal("", box.Text);

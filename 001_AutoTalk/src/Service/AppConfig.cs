@@ -82,6 +82,7 @@ namespace AutoTalk.Service
                     }
                     catch (Exception ex)
                     {
+                        (ex as WebException)?.Response?.Dispose();
                         Console.WriteLine($"[AppConfig] 원격 도메인 설정 로드 실패({url}): {ex.Message}");
                     }
                 }

@@ -250,7 +250,9 @@ namespace AutoTalk.Service
             catch (Exception ex)
             {
                 // Network, timeout and serialization failures all end here, so a lost status or
-                // log is visible only in console output.
+                // log is visible only in console output. An error status's response is closed so
+                // its connection goes back to the pool.
+                (ex as WebException)?.Response?.Dispose();
                 Console.WriteLine($"[AutoTalkApi] {path} 실패: {ex.Message}");
             }
         }
