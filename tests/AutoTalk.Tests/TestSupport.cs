@@ -26,7 +26,7 @@ namespace AutoTalk.Tests
         public StandInServer()
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "AutoTalk.csproj")))
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             var project = Path.Combine(dir, "stubs", "AutoTalkServer");
             using (var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -nologo -v q") { UseShellExecute = false }))
