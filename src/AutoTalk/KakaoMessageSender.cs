@@ -29,6 +29,7 @@ namespace AutoTalk
         private const string CLASS_MSG_INPUT   = "RICHEDIT50W";
         private const int ChatCloseEscMaxAttempts = 30;
         private const int ChatCloseEscIntervalMs = 1000;
+        private const int StopCheckIntervalMs = 30;   // 중단 요청을 확인하는 대기 단위
 
         // Win32 가상 키 코드 / ShowWindow 명령
         private const int VK_V = 0x56;
@@ -55,7 +56,7 @@ namespace AutoTalk
         }
 
         // DPI 스케일링된 대기 시간
-        private static int S(int baseMs) => Win32Api.Scale(baseMs);
+        private static int Scaled(int baseMs) => Win32Api.Scale(baseMs);
 
         /// 외부(스레드 중단)에서 호출
         public void RequestStop() => _stopRequested = true;
@@ -129,7 +130,7 @@ namespace AutoTalk
                         Log($"[안전] 대화창 미감지, {retry}회 재시도...");
                     FocusWindow(_mainHwnd);
                     Win32Api.PostKeyTo(KeyTarget, Win32Api.VK_RETURN);
-                    chatHwnd = WaitForNewChatWindow(beforeWindows, S(3000), pollMs: 200);
+                    chatHwnd = WaitForNewChatWindow(beforeWindows, Scaled(3000), pollMs: 200);
                 }
                 ThrowIfStopRequested();
 
@@ -325,7 +326,7 @@ namespace AutoTalk
         private bool SendTextLine(IntPtr chatHwnd, string message)
         {
             if (string.IsNullOrEmpty(message)) return true;
-            if (!WaitForChatInputReady(chatHwnd, S(8000)))
+            if (!WaitForChatInputReady(chatHwnd, Scaled(8000)))
             {
                 Log("[Send] 입력창 안정화 실패 — 채팅창이 아직 로딩 중일 수 있음");
                 return false;
@@ -450,9 +451,9 @@ namespace AutoTalk
                             int n = 1;
                             while (File.Exists(dst))
                             {
-                                var b = Path.GetFileNameWithoutExtension(name);
-                                var x = Path.GetExtension(name);
-                                dst = Path.Combine(tempDir, $"{b}_{n}{x}");
+                                var baseName = Path.GetFileNameWithoutExtension(name);
+                                var ext = Path.GetExtension(name);
+                                dst = Path.Combine(tempDir, $"{baseName}_{n}{ext}");
                                 n++;
                             }
                             File.Copy(src, dst);
@@ -517,7 +518,7 @@ namespace AutoTalk
             }
             if (dlg == IntPtr.Zero)
             {
-                Log($"[Attach] 파일 다이얼로그 열기 실패");
+                Log("[Attach] 파일 다이얼로그 열기 실패");
                 return false;
             }
             ThrowIfStopRequested();
@@ -577,7 +578,7 @@ namespace AutoTalk
             // 전송
             Win32Api.SendKey(Win32Api.VK_RETURN);
             // 묶음=500ms × 장수 / 개별=1초 동안 카카오톡 UI 안정 대기
-            int stabilizeMs = bundle ? 500 * imagePaths.Count : ChatCloseEscIntervalMs;
+            int stabilizeMs = bundle ? 500 * imagePaths.Count : 1000;
             DelayWithStop(stabilizeMs, useScale: false);
             ThrowIfStopRequested();
             return true;
@@ -592,7 +593,7 @@ namespace AutoTalk
         // AttachedFile 한 건을 로컬 임시 파일로 저장.
         // LocalPath가 있으면 그대로 반환, 없으면 Url 다운로드
         // 반환: 로컬 파일 경로 (실패 시 null)
-        public static string SaveAttachedFileToTemp(AutoTalk.Models.AttachedFile file, Action<int> onProgress = null)
+        public static string SaveAttachedFileToTemp(AttachedFile file, Action<int> onProgress = null)
         {
             if (file == null) return null;
             if (!string.IsNullOrWhiteSpace(file.LocalPath) && File.Exists(file.LocalPath))
@@ -635,12 +636,12 @@ namespace AutoTalk
             try
             {
                 var tempPath = Path.Combine(Path.GetTempPath(), fileName);
-                using (var client = new System.Net.WebClient())
+                using (var client = new WebClient())
                 {
                     if (onProgress != null)
                         client.DownloadProgressChanged += (_, e) =>
                         {
-                            try { onProgress(Math.Max(0, Math.Min(100, (int)e.ProgressPercentage))); }
+                            try { onProgress(Math.Max(0, Math.Min(100, e.ProgressPercentage))); }
                             catch { }
                         };
                     client.DownloadFile(url, tempPath);
@@ -818,7 +819,7 @@ namespace AutoTalk
 
         private bool SendMessageViaChatTab(string friendName, string message, List<string> imagePaths, bool imageFirst, bool bundle)
         {
-            int maxAttempts = Math.Max(1, 3);
+            const int maxAttempts = 3;
             for (int attempt = 1; attempt <= maxAttempts && !_stopRequested; attempt++)
             {
                 if (attempt > 1)
@@ -910,13 +911,13 @@ namespace AutoTalk
             Win32Api.PostKeyTo(BackgroundKeyTarget, Win32Api.VK_RETURN);
             DelayWithStop(700);
 
-            var chatHwnd = WaitForNewChatWindow(beforeWindows, timeoutMs: S(3000), pollMs: 200);
+            var chatHwnd = WaitForNewChatWindow(beforeWindows, timeoutMs: Scaled(3000), pollMs: 200);
             if (chatHwnd == IntPtr.Zero) chatHwnd = _mainHwnd;
             ThrowIfStopRequested();
 
             // 대화창이 나중에 생성될 수 있어 점진적 재탐색
             IntPtr msgInput = IntPtr.Zero;
-            for (int attempt = 0, maxAttempts = S(8000); attempt < maxAttempts && msgInput == IntPtr.Zero; attempt += 150)
+            for (int attempt = 0, maxAttempts = Scaled(8000); attempt < maxAttempts && msgInput == IntPtr.Zero; attempt += 150)
             {
                 if (chatHwnd == _mainHwnd)
                 {
@@ -938,7 +939,7 @@ namespace AutoTalk
             if (msgInput == IntPtr.Zero)
             {
                 LastFailureReason = "채팅방 입력창을 찾지 못해 전송하지 못했습니다. 카카오톡 창 상태를 확인 후 다시 시도해주세요.";
-                Log($"[ChatTab] RICHEDIT50W 입력란 미감지 ({8000}ms 초과)");
+                Log("[ChatTab] RICHEDIT50W 입력란 미감지 (8000ms 초과)");
                 CloseChatWindowForRetry(chatHwnd);
                 return false;
             }
@@ -1028,7 +1029,7 @@ namespace AutoTalk
 
                 var root = AutomationElement.FromHandle(hwnd);
                 var all = root.FindAll(TreeScope.Descendants, Condition.TrueCondition);
-                int topLimit = wr.Top + S(140);
+                int topLimit = wr.Top + Scaled(140);
                 foreach (AutomationElement el in all)
                 {
                     string name = string.Empty;
@@ -1123,7 +1124,7 @@ namespace AutoTalk
 
             Log($"[Close] ESC {ChatCloseEscMaxAttempts}회 후에도 안 닫힘 — WM_CLOSE 폴백");
             Win32Api.PostMessage(chatHwnd, Win32Api.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
-            WaitForWindowClose(chatHwnd, S(2000), pollMs: 150);
+            WaitForWindowClose(chatHwnd, Scaled(2000), pollMs: 150);
         }
 
         /// 실패 시 메인창에서 포커스된 자식 컨트롤에 ESC를 보내 상태를 되돌림
@@ -1141,12 +1142,12 @@ namespace AutoTalk
         {
             try
             {
-                var prefPath = System.IO.Path.Combine(
+                var prefPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Kakao", "KakaoTalk", "pref.ini");
-                if (System.IO.File.Exists(prefPath))
+                if (File.Exists(prefPath))
                 {
-                    foreach (var line in System.IO.File.ReadAllLines(prefPath))
+                    foreach (var line in File.ReadAllLines(prefPath))
                     {
                         if (line.Trim().StartsWith("custom_dpi"))
                         {
@@ -1201,7 +1202,7 @@ namespace AutoTalk
             {
                 if (_stopRequested) return;
                 if (!Win32Api.IsWindow(hwnd)) return;
-                int step = Math.Max(ChatCloseEscMaxAttempts, pollMs);
+                int step = Math.Max(StopCheckIntervalMs, pollMs);
                 DelayWithStop(step, useScale: false);
                 elapsed += step;
             }
@@ -1215,7 +1216,7 @@ namespace AutoTalk
                 if (_stopRequested) throw new OperationCanceledException("send_stop");
                 if (!Win32Api.IsHungAppWindow(_mainHwnd)) return;
                 Log("[안전] 카카오톡 응답 대기 중...");
-                int step = Math.Max(ChatCloseEscMaxAttempts, pollMs);
+                int step = Math.Max(StopCheckIntervalMs, pollMs);
                 DelayWithStop(step, useScale: false);
                 elapsed += step;
             }
@@ -1231,7 +1232,7 @@ namespace AutoTalk
                 foreach (var hwnd in current)
                     if (!beforeSet.Contains(hwnd))
                         return hwnd;
-                int step = Math.Max(ChatCloseEscMaxAttempts, pollMs);
+                int step = Math.Max(StopCheckIntervalMs, pollMs);
                 DelayWithStop(step, useScale: false);
                 elapsed += step;
             }
@@ -1341,12 +1342,12 @@ namespace AutoTalk
 
         private void DelayWithStop(int baseMs, bool useScale = true)
         {
-            int total = useScale ? S(baseMs) : baseMs;
+            int total = useScale ? Scaled(baseMs) : baseMs;
             total = Math.Max(1, total);
             while (total > 0)
             {
                 ThrowIfStopRequested();
-                int chunk = Math.Min(ChatCloseEscMaxAttempts, total);
+                int chunk = Math.Min(StopCheckIntervalMs, total);
                 Thread.Sleep(chunk);
                 total -= chunk;
             }
