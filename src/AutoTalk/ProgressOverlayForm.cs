@@ -15,6 +15,8 @@ namespace AutoTalk
 {
 	internal sealed class ProgressOverlayForm : Form
 	{
+		private const int WS_EX_NOACTIVATE = 0x08000000;
+
 		private readonly Label _lblTitle;
 		private readonly Label _lblProgress;
 		private readonly Label _lblWarning;
@@ -164,19 +166,19 @@ namespace AutoTalk
 					// Failures count as processed and the result is truncated. For example, 5 sent
 					// + 2 failed of 30 gives 700 / 30 = 23%. With a total of 0 it shows 0% instead
 					// of dividing.
-					int percent2 = total > 0
+					int sendPercent = total > 0
 						? (int)(processed * 100.0 / total)
 						: 0;
 
 					_lblTitle.Text = "카카오톡 메시지 전송 중";
 					_lblProgress.Text = string.Format("{0}명 완료 / {1}명", processed, total);
 					_bar.Visible = true;
-					_bar.Value = Math.Max(0, Math.Min(100, percent2));
-					_bar.ProgressText = string.Format("{0}%", percent2);
+					_bar.Value = Math.Max(0, Math.Min(100, sendPercent));
+					_bar.ProgressText = string.Format("{0}%", sendPercent);
 					_lblWarning.Text = "메시지 전송 중 키보드/마우스 사용을 금지해주세요";
 
 					string done = app.LastCompletedName;
-					string now2 = app.CurrentSentName;
+					string current = app.CurrentSentName;
 					string detail = "";
 
 					// Detail joins the last finished name, marked ✓ or ✗ by LastCompletedSuccess,
@@ -185,8 +187,8 @@ namespace AutoTalk
 					if (!string.IsNullOrEmpty(done))
 						detail += "완료: " + done + (app.LastCompletedSuccess ? " ✓" : " ✗");
 
-					if (!string.IsNullOrEmpty(now2))
-						detail += (detail.Length > 0 ? "     " : "") + "진행 중: " + now2;
+					if (!string.IsNullOrEmpty(current))
+						detail += (detail.Length > 0 ? "     " : "") + "진행 중: " + current;
 
 					_lblDetail.Text = detail;
 					break;
@@ -232,7 +234,7 @@ namespace AutoTalk
 			get
 			{
 				CreateParams cp = base.CreateParams;
-				cp.ExStyle |= 0x08000000;
+				cp.ExStyle |= WS_EX_NOACTIVATE;
 				return cp;
 			}
 		}
