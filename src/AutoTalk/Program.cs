@@ -90,8 +90,7 @@ namespace AutoTalk
 				return;
 			}
 
-			Assembly asm = Assembly.GetExecutingAssembly();
-			AppConfig.Version = asm.GetName().Version?.ToString() ?? "1.0.0";
+			AppConfig.Version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0";
 			AppConfig.AuthToken = FileStorage.LoadToken();
 			AppConfig.DeviceId = FileStorage.LoadOrGenerateDeviceId();
 			AppConfig.DelayMs = FileStorage.LoadDelay();

@@ -282,14 +282,13 @@ namespace AutoTalk.Service
         }
 
         /// <summary>
-        /// The HashSet drops the repeated default entry and any hint-derived URL equal to it. Empty
-        /// results are filtered out before yielding.
+        /// The HashSet drops any hint-derived URL equal to the default one. Empty results are
+        /// filtered out before yielding.
         /// </summary>
         private static IEnumerable<string> BuildDomainSettingsUrls(string serverUrlHint)
         {
             var urls = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                NormalizeSettingsUrl(DefaultDomainSettingsUrl),
                 NormalizeSettingsUrl(DefaultDomainSettingsUrl),
             };
 
