@@ -25,7 +25,7 @@ namespace AutoTalk.Tests
 
         public StandInServer()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(StandInServer).Assembly.Location);
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             var project = Path.Combine(dir, "stubs", "AutoTalkServer");
